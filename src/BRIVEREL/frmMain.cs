@@ -1507,6 +1507,12 @@ namespace BRIVEREL
         // Mit diesem Timer läuft die Net2-Kommunikation (vgl. PC-Programm)
         private void timAblauf_Tick(object sender, System.EventArgs e)
         {
+            // Mono löst SerialPort.DataReceived nie aus, daher dort den Empfang hier abholen
+            if (Type.GetType("Mono.Runtime") != null && spComPort.BytesToRead > 0)
+            {
+                spComPort_DataReceived(spComPort, null);
+            }
+
             // Zunächst prüfen, ob eine Tragsatzabfrage läuft. Wenn ja, diese abwickeln und gut ist
 
             if (bolTstatHolen && AktiveMaschine == iTstatMaschine)
