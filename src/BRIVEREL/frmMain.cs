@@ -25,6 +25,7 @@ namespace BRIVEREL
         private System.Windows.Forms.NumericUpDown numericUpDownMaschine;
         private System.Windows.Forms.NumericUpDown numericUpDownGondel;
         private System.Windows.Forms.Button btnAddCommand;
+        private System.Windows.Forms.Button buttonRestore;
         private System.Windows.Forms.RichTextBox richTextBoxMaschinen;
         private System.Windows.Forms.GroupBox groupBoxMaschinen;
         private System.Windows.Forms.GroupBox groupBoxTest;
@@ -265,6 +266,7 @@ namespace BRIVEREL
             this.numericUpDownMaschine = new System.Windows.Forms.NumericUpDown();
             this.numericUpDownGondel = new System.Windows.Forms.NumericUpDown();
             this.btnAddCommand = new System.Windows.Forms.Button();
+            this.buttonRestore = new System.Windows.Forms.Button();
             this.richTextBoxMaschinen = new System.Windows.Forms.RichTextBox();
             this.groupBoxMaschinen = new System.Windows.Forms.GroupBox();
             this.groupBoxTest = new System.Windows.Forms.GroupBox();
@@ -436,6 +438,15 @@ namespace BRIVEREL
             this.btnAddCommand.Text = "Manual Add";
             this.btnAddCommand.Click += new System.EventHandler(this.btnAddCommand_Click);
             // 
+            // buttonRestore
+            // 
+            this.buttonRestore.Location = new System.Drawing.Point(15, 111);
+            this.buttonRestore.Name = "buttonRestore";
+            this.buttonRestore.Size = new System.Drawing.Size(92, 23);
+            this.buttonRestore.TabIndex = 7;
+            this.buttonRestore.Text = "Manual Restore";
+            this.buttonRestore.Click += new System.EventHandler(this.buttonRestore_Click);
+            // 
             // richTextBoxMaschinen
             // 
             this.richTextBoxMaschinen.BorderStyle = System.Windows.Forms.BorderStyle.None;
@@ -469,9 +480,10 @@ namespace BRIVEREL
             this.groupBoxTest.Controls.Add(this.label2);
             this.groupBoxTest.Controls.Add(this.label1);
             this.groupBoxTest.Controls.Add(this.btnAddCommand);
+            this.groupBoxTest.Controls.Add(this.buttonRestore);
             this.groupBoxTest.Location = new System.Drawing.Point(356, 44);
             this.groupBoxTest.Name = "groupBoxTest";
-            this.groupBoxTest.Size = new System.Drawing.Size(120, 117);
+            this.groupBoxTest.Size = new System.Drawing.Size(120, 146);
             this.groupBoxTest.TabIndex = 29;
             this.groupBoxTest.TabStop = false;
             this.groupBoxTest.Text = "Manual Add";
