@@ -2113,6 +2113,7 @@ namespace BRIVEREL
         {
             treeViewQueue.BeginUpdate();
             treeViewQueue.Nodes.Clear();
+            ArrayList alleZeilen = new ArrayList(); // Kopf und Einträge aller Maschinen
 
             for (int i = 1; i <= Properties.Settings.Default.IqsNumberOfMachines; i++)
             {
@@ -2122,23 +2123,20 @@ namespace BRIVEREL
                 actmachinestr += " f:" + queue[i].AnzahlFifo;
                 actmachinestr += " l:" + queue[i].AnzahlLow + "  all:" + queue[i].Anzahl + ")";
 
-                ActualQueue = new string[queue[i].Anzahl + 1];
-
                 TreeNode machinenode = treeViewQueue.Nodes.Add(actmachinestr);
-                ActualQueue[0] = actmachinestr;
+                alleZeilen.Add(actmachinestr);
 
-                int z = 1;
                 // queue nodes
                 foreach (string s in queue[i].QueueString)
                 {
                     machinenode.Nodes.Add(s);
-                    ActualQueue[z] = s;
-                    z++;
+                    alleZeilen.Add(s);
                 }
 
                 treeViewQueue.ExpandAll();
 
             }
+            ActualQueue = (string[])alleZeilen.ToArray(typeof(string));
             treeViewQueue.EndUpdate();
         }
         #endregion
