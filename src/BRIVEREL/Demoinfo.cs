@@ -57,7 +57,7 @@ namespace BRIVEREL
             this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedDialog;
             this.Name = "Demoinfo";
             this.StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen;
-            this.Text = "IQS2";
+            this.Text = "IQS";
             this.ResumeLayout(false);
 
         }

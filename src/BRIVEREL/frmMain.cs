@@ -2085,6 +2085,7 @@ namespace BRIVEREL
                 strMaschine = strMaschine.PadRight(29, ' ') + "p:" + MpAblaufPhase[i]; // Maschine:n p:Phase
                 strMaschine = strMaschine.PadRight(55, ' ');
 
+                richTextBoxMaschinen.SelectionLength = 0; // Mono übergeht sonst eine gleich lange Auswahl, und ab 3 Maschinen wächst der Text bei jedem Takt
                 richTextBoxMaschinen.SelectionStart = (i - 1) * 55;
                 richTextBoxMaschinen.SelectionLength = 55;
                 richTextBoxMaschinen.SelectedText = strMaschine;
@@ -2192,7 +2193,7 @@ namespace BRIVEREL
         // ### Log speichern
         private void buttonCopyLog_Click(object sender, System.EventArgs e)
         {
-            rtbSeriellLog.SelectAll();
+            rtbSeriellLog.Select(0, rtbSeriellLog.TextLength); // SelectAll wählt unter Mono nichts aus
             rtbSeriellLog.Copy();
             rtbSeriellLog.DeselectAll();
 
