@@ -1519,7 +1519,7 @@ namespace BRIVEREL
         // Mit diesem Timer läuft die Net2-Kommunikation (vgl. PC-Programm)
         private void timAblauf_Tick(object sender, System.EventArgs e)
         {
-            // Mono löst SerialPort.DataReceived nie aus, daher dort den Empfang hier abholen
+            // Unter Mono wird SerialPort.DataReceived nie ausgelöst, daher den Empfang hier abholen
             if (Type.GetType("Mono.Runtime") != null && spComPort.BytesToRead > 0)
             {
                 spComPort_DataReceived(spComPort, null);
