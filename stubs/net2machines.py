@@ -46,8 +46,8 @@ class Machine:
 
     def status(self):
         data = bytearray(64)
+        kind = self.version[:1]
         for t in range(1, 9):
-            kind = self.version[:1]
             offset = 5 + 2 * t if kind == "P" else 45 + 2 * t if kind == "L" else 2 * (t - 1)
             data[offset] = self.terminals[t] & 0xFF
             data[offset + 1] = self.terminals[t] >> 8
