@@ -103,6 +103,13 @@ namespace BRIVEREL
         {
             InitializeComponent();
 
+            // Unter Mono zeigt ein NumericUpDown mit TextAlign Right keine Zahl, daher dort linksbündig
+            if (Type.GetType("Mono.Runtime") != null)
+            {
+                numericUpDownMaschine.TextAlign = HorizontalAlignment.Left;
+                numericUpDownGondel.TextAlign = HorizontalAlignment.Left;
+            }
+
             Text = "IQS" + Assembly.GetExecutingAssembly().GetName().Version.ToString();
 
             // die net-Datei lesen und in interner bzw. in für die Heim-ini formatierte Variable einlesen
