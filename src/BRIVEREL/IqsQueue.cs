@@ -341,9 +341,7 @@ namespace BRIVEREL
                 }
                 else
                 {
-                    // The flag is cleared only when this lane is actually empty at selection time.
-                    // If the pending empty-load job was already removed but the lane still holds
-                    // other jobs, new empty-load jobs for the lane are still dropped.
+                    // An empty lane holds no pending empty-load job.
                     bPendingHighRestore = false;
                     if (pendingQueueFifo.Count > 0)
                     {
@@ -374,15 +372,24 @@ namespace BRIVEREL
         /// </summary>
         public void del()
         {
-            // Throws NullReferenceException if no job has ever been added, because
-            // ActiveEntryQueue is still null.
-            if (ActiveEntryQueue.Count > 0)
+            // Before the first add() there is no lane to remove from.
+            if (ActiveEntryQueue != null && ActiveEntryQueue.Count > 0)
             {
                 // The head is removed only when it is still the active job, which guards against
                 // removing some other entry.
                 if (ActiveEntry == ActiveEntryQueue.Peek())
                 {
                     ActiveEntryQueue.Dequeue();
+                    // The lane's one pending empty-load job is done, so it may take a new one.
+                    if (ActiveEntry.gondel == 0)
+                    {
+                        if (ActiveEntryQueue == pendingQueueHigh)
+                            bPendingHighRestore = false;
+                        if (ActiveEntryQueue == pendingQueueFifo)
+                            bPendingFifoRestore = false;
+                        if (ActiveEntryQueue == pendingQueueLow)
+                            bPendingLowRestore = false;
+                    }
                 }
             }            
             
@@ -420,10 +427,10 @@ namespace BRIVEREL
                 // Both are cleared so the add() below runs SetNextEntry against empty lanes and
                 // makes the re-added job active.
                 ActiveEntryQueue = null;
+                // The lanes are empty, so no empty-load job is pending in any of them.
+                bPendingHighRestore = bPendingFifoRestore = bPendingLowRestore = false;
 
-                // Re-queues the active job as a new entry with a fresh timestamp. If it is a
-                // gondola-0 job, its lane's empty-load flag is still set from before, so add()
-                // drops it and the queue ends up empty.
+                // Re-queues the active job as a new entry with a fresh timestamp.
                 add(ActiveAfterDel.gondel, ActiveAfterDel.terminal, ActiveAfterDel.breite, ActiveAfterDel.tiefe, ActiveAfterDel.text, ActiveAfterDel.prio, ActiveAfterDel.vorgang);
             }
         }

@@ -240,9 +240,8 @@ namespace BRIVEREL
                     }
                     try
                     {
-                        // Write's second argument is the offset into bytBuffer, and BytesToWrite
-                        // is used as that offset. The count is always the full buffer length.
-                        SerialPort.Write(bytBuffer, SerialPort.BytesToWrite, bytBuffer.GetLength(0));
+                        // Always the whole frame, from its first byte.
+                        SerialPort.Write(bytBuffer, 0, bytBuffer.GetLength(0));
                         blnSend = true;
                     }
                     catch

@@ -54,6 +54,8 @@ namespace BRIVEREL
                         catch (Exception ex)
                         {
                             LineReceived(this, "Client Error in 'ServerThread' while 'new AsycCallback' " + ex.Message);
+                            stop = true; // the connection cannot be read, so it is closed
+                            break;
                         }
                     }
                     // Polls every 50 ms. Setting stop, from outside or on disconnect, ends the
@@ -116,17 +118,16 @@ namespace BRIVEREL
                 LineReceived(this, "Client Disconnect");
                 return;
             }
-            // A one-byte read cannot hold CR-LF. It is reported and reading is not re-armed, so no
-            // further data is received.
+            // A one-byte read cannot hold CR-LF. It is reported and dropped, and reading goes on.
             if (readBytes < 2)
             {
                 LineReceived(this, "Client Error in 'StreamReceiver' no 0Dh-0ah (CR-LF) after the command");
-                return;
             }
-
-            // We have some data in the Buffer
-            // Convert him to a string
-            allReadData = System.Text.Encoding.ASCII.GetString(readBuffer, 0, readBytes);
+            else
+            {
+                // We have some data in the Buffer
+                // Convert him to a string
+                allReadData = System.Text.Encoding.ASCII.GetString(readBuffer, 0, readBytes);
  
                 // Only a single trailing CR-LF is stripped. One read may contain several lines or
                 // only part of one, and that chunk is passed on as-is.
@@ -136,6 +137,7 @@ namespace BRIVEREL
                 }
 
                 LineReceived(this, allReadData);
+            }
 
             // Start Read again
             try

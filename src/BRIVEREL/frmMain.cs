@@ -85,7 +85,7 @@ namespace BRIVEREL
 
         private ushort[,] usLiftTraegerstatus = new ushort[intIqsNumberOfMachines + 1, 9]; // Z.B. für den Liftermodus
         private IqsNetzLizenz lizenz; // Deklaration der Lizenzinfo
-        private bool bolErzwungenerDispose = false; // Schalter zum Terminieren in der Demolaufzeit
+        private bool bolErzwungenerDispose = false; // Schalter zum Terminieren ohne Rückfrage (Demolaufzeit oder bestätigtes Schließen)
         private bool bAppDispose = false; // Flag, um das Programm nach fehlgeschlagenem Initialisierungsversuch ordnungsgemäß zu beenden
 
         private bool bolTstatHolen = false; // Holschalter für Trägersatz
@@ -715,6 +715,7 @@ namespace BRIVEREL
             this.Name = "frmMain";
             this.Text = "per code erstellt";
             this.Load += new System.EventHandler(this.frmMain_Load);
+            this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.frmMain_FormClosing);
             this.ssStatus.ResumeLayout(false);
             this.ssStatus.PerformLayout();
             ((System.ComponentModel.ISupportInitialize)(this.numericUpDownMaschine)).EndInit();
@@ -838,6 +839,9 @@ namespace BRIVEREL
 
         private void fnPaketVerarbeiten(Net2.EmpfangePaket empfangePaket)
         {
+            if (empfangePaket.SenderAdr > intIqsNumberOfMachines)
+                return; // Sender ist keine der verwalteten Maschinen
+
             if (empfangePaket.PaketTyp == Net2.EnumPakettyp.NET2_CMD_Status && bolTstatHolen)
             {
                 if (TstatSender != null)
@@ -1149,7 +1153,8 @@ namespace BRIVEREL
                 TcpClient client = listener.AcceptTcpClient();
                 ServerThread newClient = new ServerThread(client);
                 newClient.LineReceived += new LineReceive(OnLineReceived);
-                clientThreads.Add(newClient);
+                lock (clientThreads)
+                    clientThreads.Add(newClient);
                 // Logging
                 rtbSeriellLog.Invoke(this.delLogSeriell, "TCP: New Client connected from " + client.Client.RemoteEndPoint, Color.DarkGreen);
             }
@@ -1344,8 +1349,6 @@ namespace BRIVEREL
                             iTstatMaschine = Convert.ToInt32(cmdarray[2]);
                             bTstatTerminal = Convert.ToByte(cmdarray[3]);
 
-                            TstatSender = sender;
-
                             // test values
                             if (iTstatNetz > 4)
                             {
@@ -1364,6 +1367,7 @@ namespace BRIVEREL
                             }
 
                             // set values for srv main loop
+                            TstatSender = sender;
                             bolTstatHolen = true;
                             bolTstatGesendet = false;
                         }
@@ -1542,7 +1546,7 @@ namespace BRIVEREL
                 }
                 else
                 {
-                    if ((DateTime.Now - ZeitMaschineTimeOut > TimeOutMaschine) && (AckWaitMaschine != 0))
+                    if (DateTime.Now - ZeitMaschineTimeOut > TimeOutMaschine) // auch wenn das ACK kam, die Statusdaten aber nicht
                     {
                         fnLogToRtbSeriell("COM: ! TimeOut ! Waiting for ACK from " + AckWaitMaschine, Color.Red);
                         ReplayToSender("215|TimeOut", TstatSender);
@@ -1633,14 +1637,17 @@ namespace BRIVEREL
 
 
                 // Status-Bereinigung für Tcp-Threads
-                IEnumerator enumer = clientThreads.GetEnumerator();
-                while (enumer.MoveNext())
+                lock (clientThreads)
                 {
-                    ServerThread client = (ServerThread)enumer.Current;
-                    if (!client.running)
+                    IEnumerator enumer = clientThreads.GetEnumerator();
+                    while (enumer.MoveNext())
                     {
-                        clientThreads.Remove(client);
-                        return;
+                        ServerThread client = (ServerThread)enumer.Current;
+                        if (!client.running)
+                        {
+                            clientThreads.Remove(client);
+                            return;
+                        }
                     }
                 }
             }
@@ -2216,6 +2223,22 @@ namespace BRIVEREL
         private void frmMain_Load(object sender, EventArgs e)
         {
             AfterLogin();
+        }
+
+        private void frmMain_FormClosing(object sender, FormClosingEventArgs e)
+        {
+            // Die Rückfrage vor dem Schließen stellen: in Dispose ist das Fenster schon zu
+            if (!bolErzwungenerDispose && !bAppDispose)
+            {
+                if (MessageBox.Show("If IQS is not running, no more commands to machines can be send.\n\nRealy quit IQS ?", "Shutdown IQS", MessageBoxButtons.OKCancel) == DialogResult.Cancel)
+                {
+                    e.Cancel = true;
+                }
+                else
+                {
+                    bolErzwungenerDispose = true;
+                }
+            }
         }
 
         private void buttonRestore_Click(object sender, EventArgs e)

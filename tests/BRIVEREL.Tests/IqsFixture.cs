@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Net.Sockets;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -88,6 +89,38 @@ namespace BRIVEREL.Tests
             return Xdotool("search --onlyvisible --name \"" + name + "\"").Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
         }
 
+        /// <summary>Schließt das Fenster wie der Schließen-Knopf eines Fenstermanagers (WM_DELETE_WINDOW).</summary>
+        public static void Schliessen(string fenster)
+        {
+            IntPtr anzeige = XOpenDisplay(null);
+            XClientMessageEvent e = new XClientMessageEvent();
+            e.type = 33; // ClientMessage
+            e.window = new IntPtr(long.Parse(fenster));
+            e.message_type = XInternAtom(anzeige, "WM_PROTOCOLS", false);
+            e.format = 32;
+            e.data0 = XInternAtom(anzeige, "WM_DELETE_WINDOW", false);
+            XSendEvent(anzeige, e.window, false, IntPtr.Zero, ref e);
+            XCloseDisplay(anzeige);
+        }
+
+        [StructLayout(LayoutKind.Sequential, Size = 192)] // so groß wie XEvent
+        struct XClientMessageEvent
+        {
+            public int type;
+            public IntPtr serial;
+            public bool send_event;
+            public IntPtr display;
+            public IntPtr window;
+            public IntPtr message_type;
+            public int format;
+            public IntPtr data0;
+        }
+
+        [DllImport("libX11.so.6")] static extern IntPtr XOpenDisplay(string name);
+        [DllImport("libX11.so.6")] static extern IntPtr XInternAtom(IntPtr anzeige, string name, bool nurVorhandene);
+        [DllImport("libX11.so.6")] static extern int XSendEvent(IntPtr anzeige, IntPtr fenster, bool weitergeben, IntPtr maske, ref XClientMessageEvent e);
+        [DllImport("libX11.so.6")] static extern int XCloseDisplay(IntPtr anzeige);
+
         public void Dispose()
         {
             Ausfuehren("pkill", "-P " + iqs.Id);
@@ -120,9 +153,9 @@ namespace BRIVEREL.Tests
             get { return tcp.Available; }
         }
 
-        public void Send(string zeile)
+        public void Send(string zeile, string ende = "\r\n")
         {
-            byte[] daten = Encoding.ASCII.GetBytes(zeile + "\r\n");
+            byte[] daten = Encoding.ASCII.GetBytes(zeile + ende);
             tcp.GetStream().Write(daten, 0, daten.Length);
         }
 

@@ -9,6 +9,7 @@ namespace BRIVEREL.Tests
         public void LanesDrainHighThenFifoThenLow()
         {
             IqsQueue q = new IqsQueue();
+            q.del(); // vor dem ersten Auftrag gibt es nichts zu löschen
             q.add(10, 1, 1, 1, "low", 0, 0);
             q.add(20, 1, 1, 1, "fifo", 1, 0);
             Assert.Equal(10, q.Gondel); // erster Auftrag bleibt aktiv
@@ -34,6 +35,12 @@ namespace BRIVEREL.Tests
             Assert.Equal(2, q.Anzahl);
             Assert.Equal(1, q.AnzahlFifo);
             Assert.Equal(1, q.AnzahlHigh);
+
+            // Ist der aktive Leerlastauftrag erledigt, nimmt seine Spur wieder einen an.
+            q.add(6, 1, 1, 1, "e", 1, 0);
+            q.del();
+            q.add(0, 1, 1, 1, "f", 1, 1);
+            Assert.Equal(2, q.AnzahlFifo);
         }
 
         [Fact]
@@ -54,6 +61,16 @@ namespace BRIVEREL.Tests
             Assert.Equal(1, q.Anzahl);
             Assert.Equal(7, q.Gondel);
             Assert.Equal("first", q.Text);
+
+            // Ein aktiver Leerlastauftrag bleibt, und die geleerten Spuren nehmen wieder einen an.
+            IqsQueue leer = new IqsQueue();
+            leer.add(0, 1, 1, 1, "aktiv", 1, 1);
+            leer.add(0, 1, 1, 1, "unten", 0, 1);
+            leer.delall();
+            Assert.Equal(1, leer.Anzahl);
+            Assert.Equal("aktiv", leer.Text);
+            leer.add(0, 1, 1, 1, "neu", 0, 1);
+            Assert.Equal(1, leer.AnzahlLow);
         }
     }
 }

@@ -8,6 +8,7 @@ namespace BRIVEREL.Tests
     {
         const string Added = "201|OK, added to queue";
         const string Confirm = "231|Remote-Confirm will be done";
+        const string Unbekannt = "501|Unkown command, type 'help' for a list of commands";
 
         [Fact]
         public void GoOnCarrierMachineRunsThroughConfirm()
@@ -134,11 +135,13 @@ namespace BRIVEREL.Tests
                 c.Send("");
                 Thread.Sleep(1000);
                 Assert.Equal(0, c.Available);
+                c.Send("", "\n"); // ein einzelnes Byte wird gemeldet, danach liest IQS weiter
+                Assert.Equal(Unbekannt, c.ReadLine());
 
                 string[] hilfe = c.Ask("help", 11);
                 Assert.All(hilfe, zeile => Assert.StartsWith("250|", zeile));
                 Assert.Equal("250|For details about a command type 'help|<command>'", hilfe[10]);
-                Assert.Equal("501|Unkown command, type 'help' for a list of commands", c.Ask("status", 1)[0]);
+                Assert.Equal(Unbekannt, c.Ask("status", 1)[0]);
                 Assert.Equal("221|Closing Connection", c.Ask("quit", 1)[0]);
                 Assert.Null(c.ReadLine());
             }

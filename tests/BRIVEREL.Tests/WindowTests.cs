@@ -28,6 +28,10 @@ namespace BRIVEREL.Tests
         {
             using (IqsClient c = new IqsClient())
             {
+                // Schließen, in der Rückfrage abbrechen: das Fenster bleibt und seine Buttons wirken
+                IqsFixture.Schliessen(IqsFixture.Fenster("^IQS[0-9]")[0]);
+                IqsFixture.Xdotool("search --sync --onlyvisible --name \"^Shutdown IQS$\"");
+                Klick("Cancel");
                 ButtonQueuesJobOnMachineOne(c, "Manual Add");
                 ButtonQueuesJobOnMachineOne(c, "Manual Restore");
 
