@@ -85,7 +85,7 @@ namespace BRIVEREL
 
         private ushort[,] usLiftTraegerstatus = new ushort[intIqsNumberOfMachines + 1, 9]; // Z.B. für den Liftermodus
         private IqsNetzLizenz lizenz; // Deklaration der Lizenzinfo
-        private bool bolErzwungenerDispose = false; // Schalter zum Terminieren ohne Rückfrage (Demolaufzeit oder bestätigtes Schließen)
+        private bool bolErzwungenerDispose = false; // Schalter zum Terminieren in der Demolaufzeit
         private bool bAppDispose = false; // Flag, um das Programm nach fehlgeschlagenem Initialisierungsversuch ordnungsgemäß zu beenden
 
         private bool bolTstatHolen = false; // Holschalter für Trägersatz
@@ -231,15 +231,6 @@ namespace BRIVEREL
 
         protected override void Dispose(bool disposing)
         {
-            if (!bolErzwungenerDispose && !bAppDispose)
-            {
-                if (MessageBox.Show("If IQS is not running, no more commands to machines can be send.\n\nRealy quit IQS ?", "Shutdown IQS", MessageBoxButtons.OKCancel) == DialogResult.Cancel)
-                {
-                    // nichts passiert
-                    return;
-                }
-            }
-
             TcpListenerStop();
 
             if (disposing && (components != null))
@@ -2232,11 +2223,8 @@ namespace BRIVEREL
             {
                 if (MessageBox.Show("If IQS is not running, no more commands to machines can be send.\n\nRealy quit IQS ?", "Shutdown IQS", MessageBoxButtons.OKCancel) == DialogResult.Cancel)
                 {
+                    // nichts passiert
                     e.Cancel = true;
-                }
-                else
-                {
-                    bolErzwungenerDispose = true;
                 }
             }
         }
