@@ -287,7 +287,7 @@ namespace BRIVEREL
             /// </summary>
             public void Generiere0x06ACK(byte Paketnummer)
             {
-                this.PaketTyp = (byte)0x06;
+                this.PaketTyp = (byte)EnumPakettyp.NET2_CMD_ACK;
                 this.NutzDatenLaenge = 0;
                 this.PaketNummer = Paketnummer;
             }
@@ -299,7 +299,7 @@ namespace BRIVEREL
             public void Generiere0x46Key2(byte bytBuffer, byte[] bytarKeys)
             {
                 int iCnt = 0;
-                this.PaketTyp = (byte)0x46; //akuelle Kommandonummer
+                this.PaketTyp = (byte)EnumPakettyp.NET2_CMD_Key2; //akuelle Kommandonummer
                 // A null key array throws here, before anything is written.
                 this.NutzDatenLaenge = (UInt16)(5 + bytarKeys.GetLength(0));
                 this.NutzDaten[iCnt++] = (byte)3;     //Terminalnummer
@@ -316,7 +316,7 @@ namespace BRIVEREL
             public void Generiere0x47CarPosConfirm()
             {
                 int iCnt = 0;
-                this.PaketTyp = (byte)0x47; //akuelle Kommandonummer
+                this.PaketTyp = (byte)EnumPakettyp.NET2_CMD_CarPosConfirm; //akuelle Kommandonummer
                 this.NutzDatenLaenge = (byte)(4);
                 this.NutzDaten[iCnt++] = (byte)3;     //Terminalnummer
                 this.NutzDaten[iCnt++] = (byte)49;    //Operator 1
@@ -327,7 +327,7 @@ namespace BRIVEREL
             public void Generiere0x49LiftPosConfirm()
             {
                 int iCnt = 0;
-                this.PaketTyp = (byte)0x49; //akuelle Kommandonummer
+                this.PaketTyp = (byte)EnumPakettyp.NET2_CMD_LiftPosConfirm; //akuelle Kommandonummer
                 this.NutzDatenLaenge = (byte)(4);
                 this.NutzDaten[iCnt++] = (byte)3;     //Terminalnummer
                 this.NutzDaten[iCnt++] = (byte)49;    //Operator 1
@@ -338,7 +338,7 @@ namespace BRIVEREL
             public void Generiere0x57ReqStatus()
             {
                 int iCnt = 0;
-                this.PaketTyp = (byte)0x57; //akuelle Kommandonummer
+                this.PaketTyp = (byte)EnumPakettyp.NET2_CMD_ReqStatus; //akuelle Kommandonummer
                 this.NutzDatenLaenge = (byte)(4);
                 this.NutzDaten[iCnt++] = (byte)3;     //Terminalnummer
                 this.NutzDaten[iCnt++] = (byte)49;    //Operator 1
@@ -348,7 +348,7 @@ namespace BRIVEREL
             }
             public void Generiere0x5eReqID()
             {
-                this.PaketTyp = (byte)0x5e; //akuelle Kommandonummer
+                this.PaketTyp = (byte)EnumPakettyp.NET2_CMD_ReqID; //akuelle Kommandonummer
                 this.NutzDatenLaenge = (byte)(0);
             }
 
@@ -359,7 +359,7 @@ namespace BRIVEREL
             public void Generiere0x67CarPos(ushort gondel, byte breite, byte tiefe, byte terminal, string text)
             {
                 int iCnt = 0;
-                this.PaketTyp = (byte)0x67; //akuelle Kommandonummer
+                this.PaketTyp = (byte)EnumPakettyp.NET2_CMD_CarPos; //akuelle Kommandonummer
                 // The text length is also written as one byte below, so texts longer than 255
                 // chars make that field wrap. Each char is truncated to its low byte.
                 this.NutzDatenLaenge = (UInt16)(19 + text.Length);
@@ -373,11 +373,10 @@ namespace BRIVEREL
                 this.NutzDaten[iCnt++] = (byte)(tiefe);
                 this.NutzDaten[iCnt++] = (byte)(terminal);
                 this.NutzDaten[iCnt++] = (byte)text.Length;
-                // The text starts at payload offset 10, which happens to equal PaketFrameByteCount
-                // and is used in the index below. The frame size is not meant here.
+                // The text starts at payload offset 10, right after the text length byte.
                 while (iCnt < 10 + text.Length)
                 {
-                    NutzDaten[iCnt] = (byte)(text[iCnt - PaketFrameByteCount]);
+                    NutzDaten[iCnt] = (byte)(text[iCnt - 10]);
                     iCnt++;
                 }
                 this.NutzDaten[iCnt++] = (byte)0x07;          //flags : laden/enlagern
@@ -399,7 +398,7 @@ namespace BRIVEREL
             public void Generiere0x6eLiftPos(ushort SrcCar, ushort DstCar, byte breite, byte tiefe, byte terminal, string text, bool confirm, bool dontmove)
             {
                 int iCnt = 0;
-                this.PaketTyp = (byte)0x6e; //akuelle Kommandonummer                             
+                this.PaketTyp = (byte)EnumPakettyp.NET2_CMD_LiftPos; //akuelle Kommandonummer                             
                 this.NutzDatenLaenge = (UInt16)(24 + text.Length);
                 this.NutzDaten[iCnt++] = (byte)3;                              //Terminalnummer
                 this.NutzDaten[iCnt++] = (byte)49;                             //Operator 1

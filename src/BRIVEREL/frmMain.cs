@@ -776,10 +776,10 @@ namespace BRIVEREL
                         }
                         if (cbLogScHex.Checked)
                         {
-                            rtbSeriellLog.Invoke(this.delLogSeriell, empfangeAbsPaket.HexLogPaket(byarInBuffer, empfangeAbsPaket.NutzDatenLaenge + 10), Color.DarkGray);
+                            rtbSeriellLog.Invoke(this.delLogSeriell, empfangeAbsPaket.HexLogPaket(byarInBuffer, empfangeAbsPaket.NutzDatenLaenge + Net2.PaketFrameByteCount), Color.DarkGray);
                         }
 
-                        DebugLog.DebugDiagnostics("RX < PaketFrame.OK : " + empfangeAbsPaket.ShortLogPaket() + " // " + empfangeAbsPaket.HexLogPaket(byarInBuffer, empfangeAbsPaket.NutzDatenLaenge + 10), "fnVerarbeiteInBuffer", 2, 2);
+                        DebugLog.DebugDiagnostics("RX < PaketFrame.OK : " + empfangeAbsPaket.ShortLogPaket() + " // " + empfangeAbsPaket.HexLogPaket(byarInBuffer, empfangeAbsPaket.NutzDatenLaenge + Net2.PaketFrameByteCount), "fnVerarbeiteInBuffer", 2, 2);
 
                         if (empfangeAbsPaket.PaketTyp != Net2.EnumPakettyp.NET2_CMD_ACK && (empfangeAbsPaket.EmpfaengerAdr == Properties.Settings.Default.Net2AdressePc || empfangeAbsPaket.EmpfaengerAdr == 255))
                         {
@@ -789,7 +789,7 @@ namespace BRIVEREL
                             System.Threading.Thread.Sleep(20);
 
                             Net2.SendePaket sendePaket = new Net2.SendePaket();
-                            sendePaket.Generiere0x06ACK(byarInBuffer[3]);
+                            sendePaket.Generiere0x06ACK(empfangeAbsPaket.PaketNummer);
                             sendePaket.EmpfaengerAdr = empfangeAbsPaket.SenderAdr;
                             sendePaket.SendPaket(spComPort);
 
@@ -804,12 +804,12 @@ namespace BRIVEREL
                         }
 
                         fnPaketVerarbeiten(empfangeAbsPaket);
-                        fnDeleteBytes(empfangeAbsPaket.NutzDatenLaenge + 10);
+                        fnDeleteBytes(empfangeAbsPaket.NutzDatenLaenge + Net2.PaketFrameByteCount);
                         break;
                     case Net2.EnumPaketFrame.CrcFail:
-                        rtbSeriellLog.Invoke(this.delLogSeriell, "RX < Paket CRC FAIL (" + empfangeAbsPaket.HexLogPaket(byarInBuffer, intInBufferOffset) + ")" + empfangeAbsPaket.HexLogPaket(byarInBuffer, empfangeAbsPaket.NutzDatenLaenge + 10), Color.Red);
+                        rtbSeriellLog.Invoke(this.delLogSeriell, "RX < Paket CRC FAIL (" + empfangeAbsPaket.HexLogPaket(byarInBuffer, intInBufferOffset) + ")" + empfangeAbsPaket.HexLogPaket(byarInBuffer, empfangeAbsPaket.NutzDatenLaenge + Net2.PaketFrameByteCount), Color.Red);
                         DebugLog.DebugDiagnostics("RX < PaketFrame.CrcFail : " + empfangeAbsPaket.ShortLogPaket(), "fnVerarbeiteInBuffer", 2, 2);
-                        fnDeleteBytes(empfangeAbsPaket.NutzDatenLaenge + 10);
+                        fnDeleteBytes(empfangeAbsPaket.NutzDatenLaenge + Net2.PaketFrameByteCount);
                         break;
                     case Net2.EnumPaketFrame.NoEOT:
                         rtbSeriellLog.Invoke(this.delLogSeriell, "RX < Frame NO EOT (" + empfangeAbsPaket.HexLogPaket(byarInBuffer, intInBufferOffset) + ")", Color.Red);
@@ -958,7 +958,7 @@ namespace BRIVEREL
                     }
 
                     if ((usLiftTraegerstatus[(int)empfangePaket.SenderAdr, queue[(int)empfangePaket.SenderAdr].Terminal] == 0 ||
-                            usLiftTraegerstatus[(int)empfangePaket.SenderAdr, queue[(int)empfangePaket.SenderAdr].Terminal] == queue[(int)empfangePaket.SenderAdr].Gondel) && queue[AktiveMaschine].VorgangsArt == 0)
+                            usLiftTraegerstatus[(int)empfangePaket.SenderAdr, queue[(int)empfangePaket.SenderAdr].Terminal] == queue[(int)empfangePaket.SenderAdr].Gondel) && queue[AktiveMaschine].VorgangsArt == (byte)IqsQueue.EnumVorgangsArt.Normal)
                     {
                         // direkt-holing möglich
                         MpAblaufPhase[(int)empfangePaket.SenderAdr] = EnumMaschinenPhase.GetCmdLiftPos;
@@ -1207,7 +1207,7 @@ namespace BRIVEREL
                             }
 
                             // try to enqueue
-                            bool retValue = queue[argMaschine].add(argTraeger, argWal, argBreite, argTiefe, argText, argPrio, 0); // Vorgangsart = 0 (Holen)
+                            bool retValue = queue[argMaschine].add(argTraeger, argWal, argBreite, argTiefe, argText, argPrio, (byte)IqsQueue.EnumVorgangsArt.Normal); // Vorgangsart = 0 (Holen)
                             UpdateQueueNeeded = true;
                             Replay201(sender);
                             rtbSeriellLog.Invoke(this.delLogSeriell, "QUE: Entry placed (go)", Color.Black);
@@ -1263,7 +1263,7 @@ namespace BRIVEREL
                             }
 
                             // try to enqueue
-                            bool retValue = queue[argMaschine].add(argTraeger, argWal, argBreite, argTiefe, argText, argPrio, 1); // Vorgangsart = 1 (Retour in lager)
+                            bool retValue = queue[argMaschine].add(argTraeger, argWal, argBreite, argTiefe, argText, argPrio, (byte)IqsQueue.EnumVorgangsArt.Restore); // Vorgangsart = 1 (Retour in lager)
                             UpdateQueueNeeded = true;
                             Replay201(sender);
                             rtbSeriellLog.Invoke(this.delLogSeriell, "QUE: Entry placedb (restore)", Color.Black);
@@ -1299,10 +1299,10 @@ namespace BRIVEREL
                             // construct replay
                             string strReplay = "210|Status of the Machine";
                             ReplayToSender(strReplay, sender);
-                            strReplay = "211|Phaseinfo|" + (int)MpAblaufPhase[Convert.ToInt32(cmdarray[2])] + "|" + MpAblaufPhase[Convert.ToInt32(cmdarray[2])];
+                            strReplay = "211|Phaseinfo|" + (int)MpAblaufPhase[argMaschine] + "|" + MpAblaufPhase[argMaschine];
                             ReplayToSender(strReplay, sender);
 
-                            strReplay = "212|Entrys in Queue|" + queue[Convert.ToInt32(cmdarray[2])].Anzahl;
+                            strReplay = "212|Entrys in Queue|" + queue[argMaschine].Anzahl;
                             ReplayToSender(strReplay, sender);
 
                             strReplay = "213|Last Transaction Confirmation|";
@@ -1683,7 +1683,7 @@ namespace BRIVEREL
 
             if (queue[1].Anzahl == 0 && checkBoxDauerfeuer.Checked)
             {
-                bool retValue = queue[(int)numericUpDownMaschine.Value].add((UInt16)numericUpDownGondel.Value, 1, 1, 1, "Manueller Testlauf ! " + iDauerfeuer, 1, 0); // Vorgangsart = 0 (Holen)
+                bool retValue = queue[(int)numericUpDownMaschine.Value].add((UInt16)numericUpDownGondel.Value, 1, 1, 1, "Manueller Testlauf ! " + iDauerfeuer, (byte)IqsQueue.EnumPrio.FIFO, (byte)IqsQueue.EnumVorgangsArt.Normal); // Vorgangsart = 0 (Holen)
 
                 UpdateQueueNeeded = true;
 
@@ -1896,7 +1896,7 @@ namespace BRIVEREL
                 sendePaket.SenderAdr = (byte)intNet2AdressePc;
                 sendePaket.EmpfaengerAdr = (byte)AktiveMaschine;
                 sendePaket.PaketNummer = bytPaketNummer;
-                if (queue[AktiveMaschine].VorgangsArt == 0) // Eingelagert holen, Restore nach AS
+                if (queue[AktiveMaschine].VorgangsArt == (byte)IqsQueue.EnumVorgangsArt.Normal) // Eingelagert holen, Restore nach AS
                 {
                     sendePaket.Generiere0x6eLiftPos(targetSaftey, 0 /*Gondel */, 1 /*breite */, 1 /* tiefe */, targetAS /* as */, "Restore AS" + targetAS, false, false);
                 }
@@ -1931,7 +1931,7 @@ namespace BRIVEREL
             {
                 // TS vom AS holen
 
-                if (queue[AktiveMaschine].Gondel == 0 || queue[AktiveMaschine].VorgangsArt == 1) // reservieren oder ausgelagert holen (nach Restore)
+                if (queue[AktiveMaschine].Gondel == 0 || queue[AktiveMaschine].VorgangsArt == (byte)IqsQueue.EnumVorgangsArt.Restore) // reservieren oder ausgelagert holen (nach Restore)
                 {
                     // Element aus Warteschlage löschen
                     queue[AktiveMaschine].del();
@@ -2098,11 +2098,11 @@ namespace BRIVEREL
                 richTextBoxMaschinen.SelectionStart = (i - 1) * 55;
                 richTextBoxMaschinen.SelectionLength = 55;
                 richTextBoxMaschinen.SelectionColor = Color.DarkGray;
-                if ((int)MpAblaufPhase[i] < 3)
+                if (MpAblaufPhase[i] < EnumMaschinenPhase.Idle)
                 {
                     richTextBoxMaschinen.SelectionColor = Color.Red;
                 }
-                if ((int)MpAblaufPhase[i] > 3)
+                if (MpAblaufPhase[i] > EnumMaschinenPhase.Idle)
                 {
                     richTextBoxMaschinen.SelectionColor = Color.Black;
                 }
@@ -2151,7 +2151,7 @@ namespace BRIVEREL
         private void btnAddCommand_Click(object sender, System.EventArgs e)
 
         {
-            bool retValue = queue[(int)numericUpDownMaschine.Value].add((UInt16)numericUpDownGondel.Value, 1, 1, 1, "Manueller Testlauf !", 1, 0); // Vorgangsart = 0 (Holen)
+            bool retValue = queue[(int)numericUpDownMaschine.Value].add((UInt16)numericUpDownGondel.Value, 1, 1, 1, "Manueller Testlauf !", (byte)IqsQueue.EnumPrio.FIFO, (byte)IqsQueue.EnumVorgangsArt.Normal); // Vorgangsart = 0 (Holen)
             UpdateQueueNeeded = true;
 
         }
@@ -2231,7 +2231,7 @@ namespace BRIVEREL
 
         private void buttonRestore_Click(object sender, EventArgs e)
         {
-            bool retValue = queue[(int)numericUpDownMaschine.Value].add((UInt16)numericUpDownGondel.Value, 1, 1, 1, "Manueller Testlauf !", 1, 1); // Vorgangsart = 1 (Restore)
+            bool retValue = queue[(int)numericUpDownMaschine.Value].add((UInt16)numericUpDownGondel.Value, 1, 1, 1, "Manueller Testlauf !", (byte)IqsQueue.EnumPrio.FIFO, (byte)IqsQueue.EnumVorgangsArt.Restore); // Vorgangsart = 1 (Restore)
             UpdateQueueNeeded = true;
         }
 
