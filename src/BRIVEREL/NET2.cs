@@ -131,17 +131,17 @@ namespace BRIVEREL
         /// </summary>
         public class SendePaket
         {
-            private byte startByte = (byte)1;
-            private byte senderAdr = (byte)99;
-            private byte empfaengerAdr = (byte)1;
-            private byte paketNr = (byte)0;
+            private byte startByte = 1;
+            private byte senderAdr = 99;
+            private byte empfaengerAdr = 1;
+            private byte paketNr = 0;
             private byte paketTyp;
             private byte nutzDatenLaengeLow;
             private byte nutzDatenLaengeHigh;
             private byte[] nutzDaten;
             private byte nutzDatenCrcLow;
             private byte nutzDatenCrcHigh;
-            private byte stopByte = (byte)4; 
+            private byte stopByte = 4; 
 
             public SendePaket()
             {
@@ -302,10 +302,10 @@ namespace BRIVEREL
                 this.PaketTyp = (byte)EnumPakettyp.NET2_CMD_Key2; //akuelle Kommandonummer
                 // A null key array throws here, before anything is written.
                 this.NutzDatenLaenge = (UInt16)(5 + bytarKeys.GetLength(0));
-                this.NutzDaten[iCnt++] = (byte)3;     //Terminalnummer
-                this.NutzDaten[iCnt++] = (byte)49;    //1
-                this.NutzDaten[iCnt++] = (byte)49;    //1
-                this.NutzDaten[iCnt++] = (byte)49;    //1
+                this.NutzDaten[iCnt++] = 3;     //Terminalnummer
+                this.NutzDaten[iCnt++] = 49;    //1
+                this.NutzDaten[iCnt++] = 49;    //1
+                this.NutzDaten[iCnt++] = 49;    //1
                 this.NutzDaten[iCnt++] = bytBuffer;   //Puffer
                 foreach (byte B in bytarKeys)
                 {
@@ -317,39 +317,39 @@ namespace BRIVEREL
             {
                 int iCnt = 0;
                 this.PaketTyp = (byte)EnumPakettyp.NET2_CMD_CarPosConfirm; //akuelle Kommandonummer
-                this.NutzDatenLaenge = (byte)(4);
-                this.NutzDaten[iCnt++] = (byte)3;     //Terminalnummer
-                this.NutzDaten[iCnt++] = (byte)49;    //Operator 1
-                this.NutzDaten[iCnt++] = (byte)49;    //Operator 2
-                this.NutzDaten[iCnt++] = (byte)49;    //Operator 3
+                this.NutzDatenLaenge = 4;
+                this.NutzDaten[iCnt++] = 3;     //Terminalnummer
+                this.NutzDaten[iCnt++] = 49;    //Operator 1
+                this.NutzDaten[iCnt++] = 49;    //Operator 2
+                this.NutzDaten[iCnt++] = 49;    //Operator 3
             }
 
             public void Generiere0x49LiftPosConfirm()
             {
                 int iCnt = 0;
                 this.PaketTyp = (byte)EnumPakettyp.NET2_CMD_LiftPosConfirm; //akuelle Kommandonummer
-                this.NutzDatenLaenge = (byte)(4);
-                this.NutzDaten[iCnt++] = (byte)3;     //Terminalnummer
-                this.NutzDaten[iCnt++] = (byte)49;    //Operator 1
-                this.NutzDaten[iCnt++] = (byte)49;    //Operator 2
-                this.NutzDaten[iCnt++] = (byte)49;    //Operator 3
+                this.NutzDatenLaenge = 4;
+                this.NutzDaten[iCnt++] = 3;     //Terminalnummer
+                this.NutzDaten[iCnt++] = 49;    //Operator 1
+                this.NutzDaten[iCnt++] = 49;    //Operator 2
+                this.NutzDaten[iCnt++] = 49;    //Operator 3
             }
 
             public void Generiere0x57ReqStatus()
             {
                 int iCnt = 0;
                 this.PaketTyp = (byte)EnumPakettyp.NET2_CMD_ReqStatus; //akuelle Kommandonummer
-                this.NutzDatenLaenge = (byte)(4);
-                this.NutzDaten[iCnt++] = (byte)3;     //Terminalnummer
-                this.NutzDaten[iCnt++] = (byte)49;    //Operator 1
-                this.NutzDaten[iCnt++] = (byte)49;    //Operator 2
-                this.NutzDaten[iCnt++] = (byte)49;    //Operator 3
+                this.NutzDatenLaenge = 4;
+                this.NutzDaten[iCnt++] = 3;     //Terminalnummer
+                this.NutzDaten[iCnt++] = 49;    //Operator 1
+                this.NutzDaten[iCnt++] = 49;    //Operator 2
+                this.NutzDaten[iCnt++] = 49;    //Operator 3
 
             }
             public void Generiere0x5eReqID()
             {
                 this.PaketTyp = (byte)EnumPakettyp.NET2_CMD_ReqID; //akuelle Kommandonummer
-                this.NutzDatenLaenge = (byte)(0);
+                this.NutzDatenLaenge = 0;
             }
 
             /// <summary>
@@ -363,15 +363,15 @@ namespace BRIVEREL
                 // The text length is also written as one byte below, so texts longer than 255
                 // chars make that field wrap. Each char is truncated to its low byte.
                 this.NutzDatenLaenge = (UInt16)(19 + text.Length);
-                this.NutzDaten[iCnt++] = (byte)3;                              //Terminalnummer
-                this.NutzDaten[iCnt++] = (byte)49;                             //Operator 1
-                this.NutzDaten[iCnt++] = (byte)49;                             //Operator 2
-                this.NutzDaten[iCnt++] = (byte)49;                             //Operator 3
+                this.NutzDaten[iCnt++] = 3;                              //Terminalnummer
+                this.NutzDaten[iCnt++] = 49;                             //Operator 1
+                this.NutzDaten[iCnt++] = 49;                             //Operator 2
+                this.NutzDaten[iCnt++] = 49;                             //Operator 3
                 this.NutzDaten[iCnt++] = (byte)(gondel & 0x00ff);              //Gondel low
                 this.NutzDaten[iCnt++] = (byte)((gondel & 0xff00) / 256);      //Gondel high
-                this.NutzDaten[iCnt++] = (byte)(breite);
-                this.NutzDaten[iCnt++] = (byte)(tiefe);
-                this.NutzDaten[iCnt++] = (byte)(terminal);
+                this.NutzDaten[iCnt++] = breite;
+                this.NutzDaten[iCnt++] = tiefe;
+                this.NutzDaten[iCnt++] = terminal;
                 this.NutzDaten[iCnt++] = (byte)text.Length;
                 // The text starts at payload offset 10, right after the text length byte.
                 while (iCnt < 10 + text.Length)
@@ -379,15 +379,15 @@ namespace BRIVEREL
                     NutzDaten[iCnt] = (byte)(text[iCnt - 10]);
                     iCnt++;
                 }
-                this.NutzDaten[iCnt++] = (byte)0x07;          //flags : laden/enlagern
-                this.NutzDaten[iCnt++] = (byte)0x00;
-                this.NutzDaten[iCnt++] = (byte)0x00;
-                this.NutzDaten[iCnt++] = (byte)0x00;
-                this.NutzDaten[iCnt++] = (byte)0x00;
-                this.NutzDaten[iCnt++] = (byte)0x00;
-                this.NutzDaten[iCnt++] = (byte)0x00;
-                this.NutzDaten[iCnt++] = (byte)0x00;
-                this.NutzDaten[iCnt++] = (byte)0x00;
+                this.NutzDaten[iCnt++] = 0x07;          //flags : laden/enlagern
+                this.NutzDaten[iCnt++] = 0x00;
+                this.NutzDaten[iCnt++] = 0x00;
+                this.NutzDaten[iCnt++] = 0x00;
+                this.NutzDaten[iCnt++] = 0x00;
+                this.NutzDaten[iCnt++] = 0x00;
+                this.NutzDaten[iCnt++] = 0x00;
+                this.NutzDaten[iCnt++] = 0x00;
+                this.NutzDaten[iCnt++] = 0x00;
             }
 
             /// <summary>
@@ -400,28 +400,28 @@ namespace BRIVEREL
                 int iCnt = 0;
                 this.PaketTyp = (byte)EnumPakettyp.NET2_CMD_LiftPos; //akuelle Kommandonummer                             
                 this.NutzDatenLaenge = (UInt16)(24 + text.Length);
-                this.NutzDaten[iCnt++] = (byte)3;                              //Terminalnummer
-                this.NutzDaten[iCnt++] = (byte)49;                             //Operator 1
-                this.NutzDaten[iCnt++] = (byte)49;                             //Operator 2
-                this.NutzDaten[iCnt++] = (byte)49;                             //Operator 3
+                this.NutzDaten[iCnt++] = 3;                              //Terminalnummer
+                this.NutzDaten[iCnt++] = 49;                             //Operator 1
+                this.NutzDaten[iCnt++] = 49;                             //Operator 2
+                this.NutzDaten[iCnt++] = 49;                             //Operator 3
                 this.NutzDaten[iCnt++] = (byte)(SrcCar & 0x00ff);              //src car low
                 this.NutzDaten[iCnt++] = (byte)((SrcCar & 0xff00) / 256);      //src car high
-                this.NutzDaten[iCnt++] = (byte)(breite);
-                this.NutzDaten[iCnt++] = (byte)(tiefe);
+                this.NutzDaten[iCnt++] = breite;
+                this.NutzDaten[iCnt++] = tiefe;
                 this.NutzDaten[iCnt++] = (byte)(DstCar & 0x00ff);              //dst car low
                 this.NutzDaten[iCnt++] = (byte)((DstCar & 0xff00) / 256);      //dst car high
-                this.NutzDaten[iCnt++] = (byte)(breite);
-                this.NutzDaten[iCnt++] = (byte)(tiefe);
+                this.NutzDaten[iCnt++] = breite;
+                this.NutzDaten[iCnt++] = tiefe;
                 // dontmove sets option value 0x02. Otherwise the option byte is 0.
                 if (dontmove == false)
                 {
-                    this.NutzDaten[iCnt++] = (byte)0x00;           //options   
+                    this.NutzDaten[iCnt++] = 0x00;           //options   
                 }
                 else
                 {
-                    this.NutzDaten[iCnt++] = (byte)0x02;           //options 
+                    this.NutzDaten[iCnt++] = 0x02;           //options 
                 }
-                this.NutzDaten[iCnt++] = (byte)(terminal);         //terminal
+                this.NutzDaten[iCnt++] = terminal;         //terminal
                 this.NutzDaten[iCnt++] = (byte)text.Length;        //lenght text
                 // The text starts at payload offset 15, right after the terminal and length bytes.
                 while (iCnt < 15 + text.Length)
@@ -433,23 +433,23 @@ namespace BRIVEREL
                 // zero in both cases.
                 if (confirm == true)
                 {
-                    this.NutzDaten[iCnt++] = (byte)0x01;      //flags : laden, confirm, powermoving aktive
-                    this.NutzDaten[iCnt++] = (byte)0x00;
-                    this.NutzDaten[iCnt++] = (byte)0x00;
-                    this.NutzDaten[iCnt++] = (byte)0x00;
+                    this.NutzDaten[iCnt++] = 0x01;      //flags : laden, confirm, powermoving aktive
+                    this.NutzDaten[iCnt++] = 0x00;
+                    this.NutzDaten[iCnt++] = 0x00;
+                    this.NutzDaten[iCnt++] = 0x00;
                 }
                 else
                 {
-                    this.NutzDaten[iCnt++] = (byte)0x40;      //flags : laden, powerlifting aktive
-                    this.NutzDaten[iCnt++] = (byte)0x00;
-                    this.NutzDaten[iCnt++] = (byte)0x00;
-                    this.NutzDaten[iCnt++] = (byte)0x00;
+                    this.NutzDaten[iCnt++] = 0x40;      //flags : laden, powerlifting aktive
+                    this.NutzDaten[iCnt++] = 0x00;
+                    this.NutzDaten[iCnt++] = 0x00;
+                    this.NutzDaten[iCnt++] = 0x00;
                 }
-                this.NutzDaten[iCnt++] = (byte)0x00;
-                this.NutzDaten[iCnt++] = (byte)0x00;
-                this.NutzDaten[iCnt++] = (byte)0x00;
-                this.NutzDaten[iCnt++] = (byte)0x00;
-                this.NutzDaten[iCnt++] = (byte)0x00;
+                this.NutzDaten[iCnt++] = 0x00;
+                this.NutzDaten[iCnt++] = 0x00;
+                this.NutzDaten[iCnt++] = 0x00;
+                this.NutzDaten[iCnt++] = 0x00;
+                this.NutzDaten[iCnt++] = 0x00;
             }
         }
 
@@ -460,8 +460,8 @@ namespace BRIVEREL
         /// </summary>
         public class EmpfangePaket
         {
-            private static byte startByte = (byte)1;
-            private static byte stopByte = (byte)4;
+            private static byte startByte = 1;
+            private static byte stopByte = 4;
             private byte senderAdr;
             private byte empfaengerAdr;
             private byte paketNr;

@@ -876,29 +876,29 @@ namespace BRIVEREL
             #region Net2.EnumPakettyp.NET2_CMD_ACK
             if (empfangePaket.PaketTyp == Net2.EnumPakettyp.NET2_CMD_ACK && empfangePaket.PaketNummer == bytPaketNummer)
             {
-                if (MpAblaufPhase[(int)empfangePaket.SenderAdr] == EnumMaschinenPhase.WaitConnection)
+                if (MpAblaufPhase[empfangePaket.SenderAdr] == EnumMaschinenPhase.WaitConnection)
                 {
-                    MpAblaufPhase[(int)empfangePaket.SenderAdr] = EnumMaschinenPhase.WaitVersion;
+                    MpAblaufPhase[empfangePaket.SenderAdr] = EnumMaschinenPhase.WaitVersion;
                 }
 
-                if (MpAblaufPhase[(int)empfangePaket.SenderAdr] == EnumMaschinenPhase.WaitACK)
+                if (MpAblaufPhase[empfangePaket.SenderAdr] == EnumMaschinenPhase.WaitACK)
                 {
-                    MpAblaufPhase[(int)empfangePaket.SenderAdr] = EnumMaschinenPhase.WaitOK;
+                    MpAblaufPhase[empfangePaket.SenderAdr] = EnumMaschinenPhase.WaitOK;
                 }
 
-                if (MpAblaufPhase[(int)empfangePaket.SenderAdr] == EnumMaschinenPhase.StatusWaitACK)
+                if (MpAblaufPhase[empfangePaket.SenderAdr] == EnumMaschinenPhase.StatusWaitACK)
                 {
-                    MpAblaufPhase[(int)empfangePaket.SenderAdr] = EnumMaschinenPhase.StatusWaitData;
+                    MpAblaufPhase[empfangePaket.SenderAdr] = EnumMaschinenPhase.StatusWaitData;
                 }
 
-                if (MpAblaufPhase[(int)empfangePaket.SenderAdr] == EnumMaschinenPhase.ResWaitACK)
+                if (MpAblaufPhase[empfangePaket.SenderAdr] == EnumMaschinenPhase.ResWaitACK)
                 {
-                    MpAblaufPhase[(int)empfangePaket.SenderAdr] = EnumMaschinenPhase.ResWaitOK;
+                    MpAblaufPhase[empfangePaket.SenderAdr] = EnumMaschinenPhase.ResWaitOK;
                 }
 
-                if (MpAblaufPhase[(int)empfangePaket.SenderAdr] == EnumMaschinenPhase.GetWaitACK)
+                if (MpAblaufPhase[empfangePaket.SenderAdr] == EnumMaschinenPhase.GetWaitACK)
                 {
-                    MpAblaufPhase[(int)empfangePaket.SenderAdr] = EnumMaschinenPhase.GetWaitOK;
+                    MpAblaufPhase[empfangePaket.SenderAdr] = EnumMaschinenPhase.GetWaitOK;
                 }
 
                 if (AckWaitMaschine == empfangePaket.SenderAdr)
@@ -917,24 +917,24 @@ namespace BRIVEREL
 
                 try
                 {
-                    MpVersion[(int)empfangePaket.SenderAdr] = "";
+                    MpVersion[empfangePaket.SenderAdr] = "";
                     for (int i = 6; i < 6 + empfangePaket.NutzDaten[5]; i++)
                     {
-                        MpVersion[(int)empfangePaket.SenderAdr] += (Char)empfangePaket.NutzDaten[i];
+                        MpVersion[empfangePaket.SenderAdr] += (Char)empfangePaket.NutzDaten[i];
                     }
                 }
                 catch
                 {
-                    MpVersion[(int)empfangePaket.SenderAdr] = "!ERROR: CMD_ID parse failed";
+                    MpVersion[empfangePaket.SenderAdr] = "!ERROR: CMD_ID parse failed";
                     rtbSeriellLog.Invoke(this.delLogSeriell, "ERROR: CMD_ID parse failed", Color.Red);
                 }
 
-                MpAblaufPhase[(int)empfangePaket.SenderAdr] = EnumMaschinenPhase.Idle;
+                MpAblaufPhase[empfangePaket.SenderAdr] = EnumMaschinenPhase.Idle;
             }
             #endregion
 
             #region Net2.EnumPakettyp.NET2_CMD_Status
-            if (MpAblaufPhase[(int)empfangePaket.SenderAdr] == EnumMaschinenPhase.StatusWaitData &&
+            if (MpAblaufPhase[empfangePaket.SenderAdr] == EnumMaschinenPhase.StatusWaitData &&
                         empfangePaket.PaketTyp == Net2.EnumPakettyp.NET2_CMD_Status)
             {
                 try
@@ -943,8 +943,8 @@ namespace BRIVEREL
                     {
                         for (int i = 0; i < 7; i++)
                         {
-                            usLiftTraegerstatus[(int)empfangePaket.SenderAdr, i + 1] = (ushort)(empfangePaket.NutzDaten[47 + i * 2] + (empfangePaket.NutzDaten[48 + i * 2] << 8));
-                            rtbSeriellLog.Invoke(this.delLogSeriell, "DEBUG: LiftTraegerstatus " + usLiftTraegerstatus[(int)empfangePaket.SenderAdr, i + 1], Color.Black);
+                            usLiftTraegerstatus[empfangePaket.SenderAdr, i + 1] = (ushort)(empfangePaket.NutzDaten[47 + i * 2] + (empfangePaket.NutzDaten[48 + i * 2] << 8));
+                            rtbSeriellLog.Invoke(this.delLogSeriell, "DEBUG: LiftTraegerstatus " + usLiftTraegerstatus[empfangePaket.SenderAdr, i + 1], Color.Black);
                         }
                     }
 
@@ -952,21 +952,21 @@ namespace BRIVEREL
                     {
                         for (int i = 0; i < 7; i++)
                         {
-                            usLiftTraegerstatus[(int)empfangePaket.SenderAdr, i + 1] = (ushort)(empfangePaket.NutzDaten[0 + i * 2] + (empfangePaket.NutzDaten[1 + i * 2] << 8));
-                            rtbSeriellLog.Invoke(this.delLogSeriell, "DEBUG: LiftTraegerstatus " + usLiftTraegerstatus[(int)empfangePaket.SenderAdr, i + 1], Color.Black);
+                            usLiftTraegerstatus[empfangePaket.SenderAdr, i + 1] = (ushort)(empfangePaket.NutzDaten[0 + i * 2] + (empfangePaket.NutzDaten[1 + i * 2] << 8));
+                            rtbSeriellLog.Invoke(this.delLogSeriell, "DEBUG: LiftTraegerstatus " + usLiftTraegerstatus[empfangePaket.SenderAdr, i + 1], Color.Black);
                         }
                     }
 
-                    if ((usLiftTraegerstatus[(int)empfangePaket.SenderAdr, queue[(int)empfangePaket.SenderAdr].Terminal] == 0 ||
-                            usLiftTraegerstatus[(int)empfangePaket.SenderAdr, queue[(int)empfangePaket.SenderAdr].Terminal] == queue[(int)empfangePaket.SenderAdr].Gondel) && queue[AktiveMaschine].VorgangsArt == (byte)IqsQueue.EnumVorgangsArt.Normal)
+                    if ((usLiftTraegerstatus[empfangePaket.SenderAdr, queue[empfangePaket.SenderAdr].Terminal] == 0 ||
+                            usLiftTraegerstatus[empfangePaket.SenderAdr, queue[empfangePaket.SenderAdr].Terminal] == queue[empfangePaket.SenderAdr].Gondel) && queue[AktiveMaschine].VorgangsArt == (byte)IqsQueue.EnumVorgangsArt.Normal)
                     {
                         // direkt-holing möglich
-                        MpAblaufPhase[(int)empfangePaket.SenderAdr] = EnumMaschinenPhase.GetCmdLiftPos;
+                        MpAblaufPhase[empfangePaket.SenderAdr] = EnumMaschinenPhase.GetCmdLiftPos;
                     }
                     else
                     {
                         // Restore erforderlich weil TS oder AS belegt
-                        MpAblaufPhase[(int)empfangePaket.SenderAdr] = EnumMaschinenPhase.ResCmdLiftPos;
+                        MpAblaufPhase[empfangePaket.SenderAdr] = EnumMaschinenPhase.ResCmdLiftPos;
                     }
                 }
                 catch
@@ -978,35 +978,35 @@ namespace BRIVEREL
             #endregion
 
             #region Net2.EnumPakettyp.NET2_CMD_OK
-            if (MpAblaufPhase[(int)empfangePaket.SenderAdr] == EnumMaschinenPhase.WaitOK &&
+            if (MpAblaufPhase[empfangePaket.SenderAdr] == EnumMaschinenPhase.WaitOK &&
                 empfangePaket.PaketTyp == Net2.EnumPakettyp.NET2_CMD_OK)
             {
-                MpAblaufPhase[(int)empfangePaket.SenderAdr] = EnumMaschinenPhase.WaitPosReached;
+                MpAblaufPhase[empfangePaket.SenderAdr] = EnumMaschinenPhase.WaitPosReached;
             }
 
-            if (MpAblaufPhase[(int)empfangePaket.SenderAdr] == EnumMaschinenPhase.ResWaitOK &&
+            if (MpAblaufPhase[empfangePaket.SenderAdr] == EnumMaschinenPhase.ResWaitOK &&
                                    empfangePaket.PaketTyp == Net2.EnumPakettyp.NET2_CMD_OK)
             {
-                MpAblaufPhase[(int)empfangePaket.SenderAdr] = EnumMaschinenPhase.ResWaitPosReach;
+                MpAblaufPhase[empfangePaket.SenderAdr] = EnumMaschinenPhase.ResWaitPosReach;
             }
 
-            if (MpAblaufPhase[(int)empfangePaket.SenderAdr] == EnumMaschinenPhase.GetWaitOK &&
+            if (MpAblaufPhase[empfangePaket.SenderAdr] == EnumMaschinenPhase.GetWaitOK &&
                                    empfangePaket.PaketTyp == Net2.EnumPakettyp.NET2_CMD_OK)
             {
-                MpAblaufPhase[(int)empfangePaket.SenderAdr] = EnumMaschinenPhase.GetWaitPosReach;
+                MpAblaufPhase[empfangePaket.SenderAdr] = EnumMaschinenPhase.GetWaitPosReach;
             }
             #endregion
 
             #region Net2.EnumPakettyp.NET2_CMD_CarPosDone
-            if (MpAblaufPhase[(int)empfangePaket.SenderAdr] == EnumMaschinenPhase.WaitPosReached &&
+            if (MpAblaufPhase[empfangePaket.SenderAdr] == EnumMaschinenPhase.WaitPosReached &&
                   empfangePaket.PaketTyp == Net2.EnumPakettyp.NET2_CMD_CarPosDone)
             {
-                MpAblaufPhase[(int)empfangePaket.SenderAdr] = EnumMaschinenPhase.WaitConfirm;
+                MpAblaufPhase[empfangePaket.SenderAdr] = EnumMaschinenPhase.WaitConfirm;
             }
             #endregion
 
             #region Net2.EnumPakettyp.NET2_CMD_LiftPosDone
-            if (MpAblaufPhase[(int)empfangePaket.SenderAdr] == EnumMaschinenPhase.ResWaitPosReach &&
+            if (MpAblaufPhase[empfangePaket.SenderAdr] == EnumMaschinenPhase.ResWaitPosReach &&
                                             empfangePaket.PaketTyp == Net2.EnumPakettyp.NET2_CMD_LiftPosDone)
             {
                 try
@@ -1014,11 +1014,11 @@ namespace BRIVEREL
                     if (empfangePaket.NutzDaten[0] > 0)
                     {
                         rtbSeriellLog.Invoke(this.delLogSeriell, "PosDoneStatus: " + empfangePaket.NutzDaten[0] + " = " + (Net2.PosDoneStatus)empfangePaket.NutzDaten[0], Color.DarkOrange);
-                        MpAblaufPhase[(int)empfangePaket.SenderAdr] = EnumMaschinenPhase.StatusRequest;
+                        MpAblaufPhase[empfangePaket.SenderAdr] = EnumMaschinenPhase.StatusRequest;
                     }
                     else
                     {
-                        MpAblaufPhase[(int)empfangePaket.SenderAdr] = EnumMaschinenPhase.ResWaitConfirm;
+                        MpAblaufPhase[empfangePaket.SenderAdr] = EnumMaschinenPhase.ResWaitConfirm;
                     }
                 }
                 catch
@@ -1027,31 +1027,31 @@ namespace BRIVEREL
                 }
             }
 
-            if (MpAblaufPhase[(int)empfangePaket.SenderAdr] == EnumMaschinenPhase.GetWaitPosReach &&
+            if (MpAblaufPhase[empfangePaket.SenderAdr] == EnumMaschinenPhase.GetWaitPosReach &&
                 empfangePaket.PaketTyp == Net2.EnumPakettyp.NET2_CMD_LiftPosDone)
             {
-                MpAblaufPhase[(int)empfangePaket.SenderAdr] = EnumMaschinenPhase.GetWaitConfirm;
+                MpAblaufPhase[empfangePaket.SenderAdr] = EnumMaschinenPhase.GetWaitConfirm;
 
             }
             #endregion
 
             #region Net2.EnumPakettyp.NET2_CMD_CarPosConfirmed
-            if (MpAblaufPhase[(int)empfangePaket.SenderAdr] == EnumMaschinenPhase.WaitConfirm &&
+            if (MpAblaufPhase[empfangePaket.SenderAdr] == EnumMaschinenPhase.WaitConfirm &&
                         empfangePaket.PaketTyp == Net2.EnumPakettyp.NET2_CMD_CarPosConfirmed)
             {
 
                 try
                 {
-                    MpAblaufPhase[(int)empfangePaket.SenderAdr] = EnumMaschinenPhase.PosDone;
+                    MpAblaufPhase[empfangePaket.SenderAdr] = EnumMaschinenPhase.PosDone;
 
                     if (empfangePaket.NutzDaten[0] == 0)
                     {
-                        bolLastTransaction[(int)empfangePaket.SenderAdr] = false;
+                        bolLastTransaction[empfangePaket.SenderAdr] = false;
                         rtbSeriellLog.Invoke(this.delLogSeriell, "Debug: LastTransaction: OK", Color.DarkGray);
                     }
                     else
                     {
-                        bolLastTransaction[(int)empfangePaket.SenderAdr] = true;
+                        bolLastTransaction[empfangePaket.SenderAdr] = true;
                         rtbSeriellLog.Invoke(this.delLogSeriell, "Debug: LastTransaction: CE", Color.DarkGray);
                     }
                 }
@@ -1063,28 +1063,28 @@ namespace BRIVEREL
             #endregion
 
             #region Net2.EnumPakettyp.NET2_CMD_LiftPosConfirmed
-            if (MpAblaufPhase[(int)empfangePaket.SenderAdr] == EnumMaschinenPhase.ResWaitConfirm &&
+            if (MpAblaufPhase[empfangePaket.SenderAdr] == EnumMaschinenPhase.ResWaitConfirm &&
                         empfangePaket.PaketTyp == Net2.EnumPakettyp.NET2_CMD_LiftPosConfirmed)
             {
-                MpAblaufPhase[(int)empfangePaket.SenderAdr] = EnumMaschinenPhase.GetCmdLiftPos;
+                MpAblaufPhase[empfangePaket.SenderAdr] = EnumMaschinenPhase.GetCmdLiftPos;
 
             }
 
-            if (MpAblaufPhase[(int)empfangePaket.SenderAdr] == EnumMaschinenPhase.GetWaitConfirm &&
+            if (MpAblaufPhase[empfangePaket.SenderAdr] == EnumMaschinenPhase.GetWaitConfirm &&
                         empfangePaket.PaketTyp == Net2.EnumPakettyp.NET2_CMD_LiftPosConfirmed)
             {
                 try
                 {
-                    MpAblaufPhase[(int)empfangePaket.SenderAdr] = EnumMaschinenPhase.Done;
+                    MpAblaufPhase[empfangePaket.SenderAdr] = EnumMaschinenPhase.Done;
 
                     if (empfangePaket.NutzDaten[0] == 0)
                     {
-                        bolLastTransaction[(int)empfangePaket.SenderAdr] = false;
+                        bolLastTransaction[empfangePaket.SenderAdr] = false;
                         rtbSeriellLog.Invoke(this.delLogSeriell, "Debug: LastTransaction: OK", Color.DarkGray);
                     }
                     else
                     {
-                        bolLastTransaction[(int)empfangePaket.SenderAdr] = true;
+                        bolLastTransaction[empfangePaket.SenderAdr] = true;
                         rtbSeriellLog.Invoke(this.delLogSeriell, "Debug: LastTransaction: CE", Color.DarkGray);
                     }
                 }
@@ -1207,7 +1207,7 @@ namespace BRIVEREL
                             }
 
                             // try to enqueue
-                            bool retValue = queue[argMaschine].add(argTraeger, argWal, argBreite, argTiefe, argText, argPrio, (byte)IqsQueue.EnumVorgangsArt.Normal); // Vorgangsart = 0 (Holen)
+                            queue[argMaschine].add(argTraeger, argWal, argBreite, argTiefe, argText, argPrio, (byte)IqsQueue.EnumVorgangsArt.Normal); // Vorgangsart = 0 (Holen)
                             UpdateQueueNeeded = true;
                             Replay201(sender);
                             rtbSeriellLog.Invoke(this.delLogSeriell, "QUE: Entry placed (go)", Color.Black);
@@ -1263,7 +1263,7 @@ namespace BRIVEREL
                             }
 
                             // try to enqueue
-                            bool retValue = queue[argMaschine].add(argTraeger, argWal, argBreite, argTiefe, argText, argPrio, (byte)IqsQueue.EnumVorgangsArt.Restore); // Vorgangsart = 1 (Retour in lager)
+                            queue[argMaschine].add(argTraeger, argWal, argBreite, argTiefe, argText, argPrio, (byte)IqsQueue.EnumVorgangsArt.Restore); // Vorgangsart = 1 (Retour in lager)
                             UpdateQueueNeeded = true;
                             Replay201(sender);
                             rtbSeriellLog.Invoke(this.delLogSeriell, "QUE: Entry placedb (restore)", Color.Black);
@@ -1683,7 +1683,7 @@ namespace BRIVEREL
 
             if (queue[1].Anzahl == 0 && checkBoxDauerfeuer.Checked)
             {
-                bool retValue = queue[(int)numericUpDownMaschine.Value].add((UInt16)numericUpDownGondel.Value, 1, 1, 1, "Manueller Testlauf ! " + iDauerfeuer, (byte)IqsQueue.EnumPrio.FIFO, (byte)IqsQueue.EnumVorgangsArt.Normal); // Vorgangsart = 0 (Holen)
+                queue[(int)numericUpDownMaschine.Value].add((UInt16)numericUpDownGondel.Value, 1, 1, 1, "Manueller Testlauf ! " + iDauerfeuer, (byte)IqsQueue.EnumPrio.FIFO, (byte)IqsQueue.EnumVorgangsArt.Normal); // Vorgangsart = 0 (Holen)
 
                 UpdateQueueNeeded = true;
 
@@ -2151,7 +2151,7 @@ namespace BRIVEREL
         private void btnAddCommand_Click(object sender, System.EventArgs e)
 
         {
-            bool retValue = queue[(int)numericUpDownMaschine.Value].add((UInt16)numericUpDownGondel.Value, 1, 1, 1, "Manueller Testlauf !", (byte)IqsQueue.EnumPrio.FIFO, (byte)IqsQueue.EnumVorgangsArt.Normal); // Vorgangsart = 0 (Holen)
+            queue[(int)numericUpDownMaschine.Value].add((UInt16)numericUpDownGondel.Value, 1, 1, 1, "Manueller Testlauf !", (byte)IqsQueue.EnumPrio.FIFO, (byte)IqsQueue.EnumVorgangsArt.Normal); // Vorgangsart = 0 (Holen)
             UpdateQueueNeeded = true;
 
         }
@@ -2231,7 +2231,7 @@ namespace BRIVEREL
 
         private void buttonRestore_Click(object sender, EventArgs e)
         {
-            bool retValue = queue[(int)numericUpDownMaschine.Value].add((UInt16)numericUpDownGondel.Value, 1, 1, 1, "Manueller Testlauf !", (byte)IqsQueue.EnumPrio.FIFO, (byte)IqsQueue.EnumVorgangsArt.Restore); // Vorgangsart = 1 (Restore)
+            queue[(int)numericUpDownMaschine.Value].add((UInt16)numericUpDownGondel.Value, 1, 1, 1, "Manueller Testlauf !", (byte)IqsQueue.EnumPrio.FIFO, (byte)IqsQueue.EnumVorgangsArt.Restore); // Vorgangsart = 1 (Restore)
             UpdateQueueNeeded = true;
         }
 
