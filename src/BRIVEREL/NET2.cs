@@ -107,13 +107,13 @@ namespace BRIVEREL
         public static ushort CalcCrc(byte[] data)
         {
             int crc = 0;
-            int Words = 6;
-            foreach (byte W in data)
+            int Weight = 6;
+            foreach (byte B in data)
             {
                 // Reduced modulo 65536 each step, so the running sum stays within ushort range and
                 // the cast below loses nothing.
-                crc = (crc + W * Words) % 65536;
-                Words = (Words + 7) % 65536;
+                crc = (crc + B * Weight) % 65536;
+                Weight = (Weight + 7) % 65536;
             }
             return (ushort)crc;
         }

@@ -735,9 +735,9 @@ namespace BRIVEREL
 
             while (spComPort.BytesToRead > 0 && intInBufferOffset < 1000)
             {
-                byte[] strData = new byte[1];
-                spComPort.Read(strData, 0, 1);
-                byarInBuffer[intInBufferOffset] = strData[0];
+                byte[] byarData = new byte[1];
+                spComPort.Read(byarData, 0, 1);
+                byarInBuffer[intInBufferOffset] = byarData[0];
                 intInBufferOffset++;
                 ZeitLetztesEmpfangenesByte = DateTime.Now;
             }
@@ -748,12 +748,12 @@ namespace BRIVEREL
             }
 
             // solange noch ein Paket im Puffer gefunden werden kann oder sich der Puffer nicht mehr verkleinert
-            int intTmp = 0;
-            while (intInBufferOffset != intTmp && intInBufferOffset > 0)
+            int intVorher = 0;
+            while (intInBufferOffset != intVorher && intInBufferOffset > 0)
             {
-                intTmp = intInBufferOffset;
+                intVorher = intInBufferOffset;
                 fnVerarbeiteInBuffer();
-                DebugLog.DebugDiagnostics("Nach Verarbeitung : Software-Buffer = " + intInBufferOffset.ToString() + " / Vorher = " + intTmp, "spComPort_DataReceived", 2, 2);
+                DebugLog.DebugDiagnostics("Nach Verarbeitung : Software-Buffer = " + intInBufferOffset.ToString() + " / Vorher = " + intVorher, "spComPort_DataReceived", 2, 2);
             }
 
             iComReceiveCount--;
@@ -1178,7 +1178,7 @@ namespace BRIVEREL
                             int argNet = Convert.ToInt32(cmdarray[1]);
                             int argMaschine = Convert.ToInt32(cmdarray[2]);
                             UInt16 argTraeger = Convert.ToUInt16(cmdarray[4]);
-                            byte argWal = Convert.ToByte(cmdarray[3]);
+                            byte argTerminal = Convert.ToByte(cmdarray[3]);
                             byte argBreite = Convert.ToByte(cmdarray[5]);
                             byte argTiefe = Convert.ToByte(cmdarray[6]);
                             string argText = cmdarray[7];
@@ -1195,7 +1195,7 @@ namespace BRIVEREL
                                 Replay403("machine", sender);
                                 break;
                             }
-                            if (argWal > 4)
+                            if (argTerminal > 4)
                             {
                                 Replay403("terminal", sender);
                                 break;
@@ -1207,7 +1207,7 @@ namespace BRIVEREL
                             }
 
                             // try to enqueue
-                            queue[argMaschine].add(argTraeger, argWal, argBreite, argTiefe, argText, argPrio, (byte)IqsQueue.EnumVorgangsArt.Normal); // Vorgangsart = 0 (Holen)
+                            queue[argMaschine].add(argTraeger, argTerminal, argBreite, argTiefe, argText, argPrio, (byte)IqsQueue.EnumVorgangsArt.Normal); // Vorgangsart = 0 (Holen)
                             UpdateQueueNeeded = true;
                             Replay201(sender);
                             rtbSeriellLog.Invoke(this.delLogSeriell, "QUE: Entry placed (go)", Color.Black);
@@ -1234,7 +1234,7 @@ namespace BRIVEREL
                             int argNet = Convert.ToInt32(cmdarray[1]);
                             int argMaschine = Convert.ToInt32(cmdarray[2]);
                             UInt16 argTraeger = Convert.ToUInt16(cmdarray[4]);
-                            byte argWal = Convert.ToByte(cmdarray[3]);
+                            byte argTerminal = Convert.ToByte(cmdarray[3]);
                             byte argBreite = Convert.ToByte(cmdarray[5]);
                             byte argTiefe = Convert.ToByte(cmdarray[6]);
                             string argText = cmdarray[7];
@@ -1251,7 +1251,7 @@ namespace BRIVEREL
                                 Replay403("machine", sender);
                                 break;
                             }
-                            if (argWal > 4)
+                            if (argTerminal > 4)
                             {
                                 Replay403("terminal", sender);
                                 break;
@@ -1263,7 +1263,7 @@ namespace BRIVEREL
                             }
 
                             // try to enqueue
-                            queue[argMaschine].add(argTraeger, argWal, argBreite, argTiefe, argText, argPrio, (byte)IqsQueue.EnumVorgangsArt.Restore); // Vorgangsart = 1 (Retour in lager)
+                            queue[argMaschine].add(argTraeger, argTerminal, argBreite, argTiefe, argText, argPrio, (byte)IqsQueue.EnumVorgangsArt.Restore); // Vorgangsart = 1 (Retour in lager)
                             UpdateQueueNeeded = true;
                             Replay201(sender);
                             rtbSeriellLog.Invoke(this.delLogSeriell, "QUE: Entry placedb (restore)", Color.Black);
