@@ -40,6 +40,7 @@ namespace BRIVEREL.Tests
                 IqsFixture.Xdotool("mousemove --window " + queue + " 70 0 mousemove_relative -- 0 -10 click 1");
                 c.Ask("mstat|1|2", 4);
                 Klick("TCP");
+                System.Threading.Thread.Sleep(1000); // IQS liest das Häkchen im TCP-Thread, den Klick verarbeitet es erst im UI-Thread
                 c.Ask("mstat|1|1", 4);
                 Klick("Copy log");
                 string log = IqsFixture.Ausfuehren("xclip", "-o -selection clipboard");
