@@ -39,6 +39,7 @@ namespace BRIVEREL.Tests
                 string queue = IqsFixture.Fenster("^Queue$")[0];
                 IqsFixture.Xdotool("mousemove --window " + queue + " 70 0 mousemove_relative -- 0 -10 click 1");
                 c.Ask("mstat|1|2", 4);
+                System.Threading.Thread.Sleep(2000); // Mono zeigt die Seite mit dem langen Log erst nach einer Weile, ein Klick davor geht verloren
                 Klick("TCP");
                 System.Threading.Thread.Sleep(1000); // IQS liest das Häkchen im TCP-Thread, den Klick verarbeitet es erst im UI-Thread
                 c.Ask("mstat|1|1", 4);
