@@ -1299,10 +1299,10 @@ namespace BRIVEREL
                             // construct replay
                             string strReplay = "210|Status of the Machine";
                             ReplayToSender(strReplay, sender);
-                            strReplay = "211|Phaseinfo|" + (int)MpAblaufPhase[argMaschine] + "|" + MpAblaufPhase[argMaschine];
+                            strReplay = "211|Phaseinfo|" + (int)MpAblaufPhase[Convert.ToInt32(cmdarray[2])] + "|" + MpAblaufPhase[Convert.ToInt32(cmdarray[2])];
                             ReplayToSender(strReplay, sender);
 
-                            strReplay = "212|Entrys in Queue|" + queue[argMaschine].Anzahl;
+                            strReplay = "212|Entrys in Queue|" + queue[Convert.ToInt32(cmdarray[2])].Anzahl;
                             ReplayToSender(strReplay, sender);
 
                             strReplay = "213|Last Transaction Confirmation|";

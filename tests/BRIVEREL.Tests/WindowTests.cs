@@ -41,7 +41,6 @@ namespace BRIVEREL.Tests
                 c.Ask("mstat|1|2", 4);
                 System.Threading.Thread.Sleep(2000); // Mono zeigt die Seite mit dem langen Log erst nach einer Weile, ein Klick davor geht verloren
                 Klick("TCP");
-                System.Threading.Thread.Sleep(1000); // IQS liest das Häkchen im TCP-Thread, den Klick verarbeitet es erst im UI-Thread
                 c.Ask("mstat|1|1", 4);
                 Klick("Copy log");
                 string log = IqsFixture.Ausfuehren("xclip", "-o -selection clipboard");
